@@ -27,8 +27,9 @@ internal static class Program
 
         try
         {
-            // Null keeps the default exclude patterns; given patterns replace them.
             string listPath = Path.GetFullPath(args[0]);
+
+            // Null keeps the default exclude patterns; given patterns replace them.
             IntegrityCheck.Context context = IntegrityCheck.Context.CreateFromFile(listPath, args.Length > 2 ? args.Skip(2).ToArray() : null);
 
             // Paths in the list are relative to its folder; Validate wants full paths under Root.

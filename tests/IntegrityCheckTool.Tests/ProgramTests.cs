@@ -24,7 +24,7 @@ public sealed class ProgramTests : IDisposable
         Write("added.txt", "new");
         Write("bin/app.pdb", "symbols");
         string list = List(Entry("bin/valid.txt"), Entry("bin/size.txt", size: 99), Entry("bin/hash.txt", hash: "other"),
-            new { Path = "bin/gone.txt", Size = 5, Version = "", Hash = Md5("hello") });
+            new { Path = "bin/gone.txt", Size = 5, Version = "", Hash = Md5(Encoding.UTF8.GetBytes("hello")) });
 
         var (code, output) = Run(list);
 
@@ -59,9 +59,9 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void ChecksVersionOnlyWhenGiven()
     {
+        Directory.CreateDirectory(root);
         foreach (var name in new[] { "same.dll", "wrong.dll", "skip.dll" })
         {
-            Directory.CreateDirectory(root);
             File.Copy(typeof(JsonConvert).Assembly.Location, Path.Combine(root, name));
         }
 
@@ -103,10 +103,10 @@ public sealed class ProgramTests : IDisposable
         }
     }
 
-    private static byte[] Md5(string content)
+    private static byte[] Md5(byte[] content)
     {
         using var md5 = MD5.Create();
-        return md5.ComputeHash(Encoding.UTF8.GetBytes(content));
+        return md5.ComputeHash(content);
     }
 
     private void Write(string relativePath, string content)
@@ -122,8 +122,7 @@ public sealed class ProgramTests : IDisposable
     private object Entry(string relativePath, long? size = null, string version = "", string? hash = null)
     {
         byte[] bytes = File.ReadAllBytes(Path.Combine(root, relativePath));
-        using var md5 = MD5.Create();
-        return new { Path = relativePath, Size = size ?? bytes.Length, Version = version, Hash = hash == null ? md5.ComputeHash(bytes) : Md5(hash) };
+        return new { Path = relativePath, Size = size ?? bytes.Length, Version = version, Hash = Md5(hash == null ? bytes : Encoding.UTF8.GetBytes(hash)) };
     }
 
     private string List(params object[] entries)
@@ -136,12 +135,23 @@ public sealed class ProgramTests : IDisposable
 
     private static (int Code, string Output) Run(params string[] args)
     {
+        int code = 0;
+        string output = Capture(() => code = Program.Main(args));
+        return (code, output);
+    }
+
+    /// <summary>
+    /// What the action writes to the console; the tests that redirect it don't run in parallel.
+    /// </summary>
+    internal static string Capture(Action action)
+    {
         TextWriter original = Console.Out;
         using StringWriter output = new();
         Console.SetOut(output);
         try
         {
-            return (Program.Main(args), output.ToString());
+            action();
+            return output.ToString();
         }
         finally
         {
