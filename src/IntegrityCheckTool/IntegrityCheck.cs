@@ -37,7 +37,7 @@ internal static class IntegrityCheck
         Trace.TraceInformation("Enumerating target dir content...");
         // This set holds every file not yet claimed by an entry; whatever is left after the loop
         // is reported as Added.
-        var allFilesInDirectory = matcher.GetResultsInFullPath(context.Root).ToHashSet();
+        var allFilesInDirectory = matcher.GetResultsInFullPath(context.Root).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var invalidFiles = new List<(string RelativePath, string Reason, string ActualVersion)>();
 
@@ -248,8 +248,9 @@ internal static class IntegrityCheck
                 throw new ArgumentNullException(nameof(path));
             }
 
-            // Passed patterns replace the defaults rather than being added to them.
-            excludePatterns ??= DefaultExcludePatterns;
+            // Passed patterns replace the defaults rather than being added to them; none passed
+            // (null or an empty params array) keeps the defaults.
+            excludePatterns = excludePatterns is { Length: > 0 } ? excludePatterns : DefaultExcludePatterns;
 
             // The root ends with a separator, so relative paths have no leading slash; the list
             // file itself is excluded from the scan.

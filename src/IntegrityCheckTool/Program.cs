@@ -29,8 +29,8 @@ internal static class Program
         {
             string listPath = Path.GetFullPath(args[0]);
 
-            // Null keeps the default exclude patterns; given patterns replace them.
-            IntegrityCheck.Context context = IntegrityCheck.Context.CreateFromFile(listPath, args.Length > 2 ? args.Skip(2).ToArray() : null);
+            // No patterns keeps the default exclude patterns; given patterns replace them.
+            IntegrityCheck.Context context = IntegrityCheck.Context.CreateFromFile(listPath, args.Skip(2).ToArray());
 
             // Paths in the list are relative to its folder; Validate wants full paths under Root.
             var entries = JsonConvert.DeserializeObject<FileIntegrityInfo[]>(File.ReadAllText(listPath))
