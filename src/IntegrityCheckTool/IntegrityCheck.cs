@@ -198,7 +198,7 @@ internal static class IntegrityCheck
         // The first element holds the structure size in bytes (5 × 4 = 20), as MsiGetFileHash
         // expects; the other four receive the 128-bit hash.
         uint[] data = new uint[5];
-        data[0] = (uint)BitConverter.GetBytes(data[0]).Length * (uint)data.Length;
+        data[0] = sizeof(uint) * (uint)data.Length;
 
         var errorCode = MsiGetFileHash(file.FullName, 0, data);
         if (errorCode == 0) // Success
