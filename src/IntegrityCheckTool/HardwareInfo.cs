@@ -14,8 +14,8 @@ internal static class HardwareInfo
     /// <summary>
     /// Gets the OS, CPU, disk and network information, including an MTU test against the specified server.
     /// </summary>
-    /// <param name="serverUri">The server URI.</param>
-    internal static string Get(string serverUri)
+    /// <param name="host">The host name of the server.</param>
+    internal static string Get(string host)
     {
         // Sections are joined in a fixed order: OS, CPU, disk, network, then the MTU ping against
         // the given server.
@@ -24,7 +24,7 @@ internal static class HardwareInfo
         output.AppendLine(GetProcessorInfo());
         output.AppendLine(GetDiskInformation());
         output.Append(GetNetworkInfo());
-        output.Append(GetMtuTestResult(serverUri));
+        output.Append(GetMtuTestResult(host));
 
         return output.ToString();
     }
