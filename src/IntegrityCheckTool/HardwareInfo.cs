@@ -63,10 +63,8 @@ internal static class HardwareInfo
         using ManagementObjectSearcher searcher = new("SELECT * FROM Win32_OperatingSystem");
         // Each Win32_OperatingSystem instance adds its own block, so zero results leave only the
         // section title.
-        ManagementObjectCollection results = searcher.Get();
-
         // Проходим по результатам запроса и добавляем информацию об ОС в StringBuilder
-        foreach (ManagementBaseObject? result in results)
+        foreach (ManagementBaseObject? result in searcher.Get())
         {
             // WMI properties can be null, so each one falls back to "Unknown" rather than
             // throwing.
